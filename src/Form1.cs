@@ -116,8 +116,15 @@ namespace ProcessSample
                 {
                     // Abort raises ThreadAbortException inside the sleep loop, and this finally
                     // block then kills the started program. Stopping the worker thread is
-                    // therefore what ends the external process.
-                    extProcess.Kill();
+                    // therefore what ends the external process. Kill throws for a program that
+                    // never started or has already ended, and there is nothing to kill then.
+                    try
+                    {
+                        extProcess.Kill();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
                 }
                 if (extThread != null)
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -131,5 +132,12 @@ namespace ProcessSample.Tests
             Assert.True(Ends(pid));
         }
 
+        [Fact]
+        public void WorkerSurvivesAProgramThatDoesNotStart()
+        {
+            // The worker runs on the test's own thread, so that an exception from it reaches the test.
+            Find("textBoxProgram").Text = Path.Combine(folder, "missing");
+            typeof(Form1).GetMethod("ProcessWorker", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+        }
     }
 }
