@@ -64,8 +64,8 @@ namespace ProcessSample.Tests
             ((Button)Find("buttonStart")).PerformClick();
             for (int i = 0; i < 100; i++)
             {
-                if (File.Exists(pidFile) && File.ReadAllText(pidFile).EndsWith("\n"))
-                    return int.Parse(File.ReadAllText(pidFile).Trim());
+                string pid = File.Exists(pidFile) ? File.ReadAllText(pidFile) : "";
+                if (pid.EndsWith("\n")) return int.Parse(pid.Trim());
                 Thread.Sleep(100);
             }
             throw new TimeoutException("the program did not start");
