@@ -87,10 +87,12 @@ namespace ProcessSample
             // not change the running process.
             string program = this.textBoxProgram.Text;
             string argument = this.textBoxArgument.Text;
+            // This worker's own program. After a Stop, a new Start's worker sets extProcess anew.
+            Process process = null;
             try
             {
                 // プロセスを起動する
-                extProcess = new Process();
+                process = extProcess = new Process();
                 extProcess.StartInfo.FileName = program;
                 extProcess.StartInfo.Arguments = argument;
                 extProcess.Start();
@@ -105,14 +107,20 @@ namespace ProcessSample
             catch (ThreadAbortException)
             {
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // The program did not start: tell the user and swap the buttons back.
+                this.BeginInvoke(new MethodInvoker(delegate
+                {
+                    buttonStop_Click(this, EventArgs.Empty);
+                    MessageBox.Show(this, ex.Message);
+                }));
             }
             finally
             {
-                // extProcess is null here only if an exception occurred before the Process object
+                // process is null here only if an exception occurred before the Process object
                 // was created.
-                if (extProcess != null)
+                if (process != null)
                 {
                     // Abort raises ThreadAbortException inside the sleep loop, and this finally
                     // block then kills the started program. Stopping the worker thread is
@@ -120,13 +128,15 @@ namespace ProcessSample
                     // never started or has already ended, and there is nothing to kill then.
                     try
                     {
-                        extProcess.Kill();
+                        process.Kill();
                     }
                     catch (InvalidOperationException)
                     {
                     }
+                    process.Dispose();
                 }
-                if (extThread != null)
+                // After a Stop, extThread is null or already a new Start's worker, which is left alone.
+                if (extThread == Thread.CurrentThread)
                 {
                     extThread.Abort();
                     extThread = null;
